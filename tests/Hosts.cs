@@ -13,7 +13,10 @@ static class Hosts
     public static IHostBuilder Generic(Dictionary<string, string> settings) => new HostBuilder()
         .UseEnvironment("Testing")
         .ConfigureHostConfiguration(c => c.AddInMemoryCollection([new(HostDefaults.ApplicationKey, AppName)]))
-        .ConfigureAppConfiguration(c => c.AddInMemoryCollection(settings));
+        .ConfigureAppConfiguration(c => c.AddInMemoryCollection(Defaults).AddInMemoryCollection(settings));
+
+    /// <summary>The library's default Seq URL names an outside host; tests point it at this machine.</summary>
+    static readonly Dictionary<string, string> Defaults = new() { ["LogConfig:SeqConfiguration:ServerUrl"] = "http://127.0.0.1:5341" };
 }
 
 sealed class CaptureSink : ILogEventSink

@@ -2,7 +2,9 @@ using Logging.Library.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using RabbitMQ.Client;
 using Serilog;
+using System.Text.Json;
 
 public class SeriLoggerTests
 {
@@ -31,5 +33,57 @@ public class SeriLoggerTests
         var logged = Capture.Events.Last();
         Assert.Equal("\"FileApp\"", logged.Properties["Application"].ToString());
         Assert.Equal("\"Testing\"", logged.Properties["Environment"].ToString());
+    }
+
+    [Fact]
+    public async Task RabbitMQLocation_PublishesTheJsonEventToTheExchangeNamedByQueueName()
+    {
+        await using var connection = await new ConnectionFactory { HostName = "127.0.0.1", Port = 5672 }.CreateConnectionAsync();
+        await using var channel = await connection.CreateChannelAsync();
+        var exchange = "logs-" + Guid.NewGuid().ToString("N");
+        await channel.ExchangeDeclareAsync(exchange, ExchangeType.Fanout, autoDelete: true);
+        var queue = (await channel.QueueDeclareAsync()).QueueName;
+        await channel.QueueBindAsync(queue, exchange, "");
+
+        LogThroughConfigure(new()
+        {
+            ["LogConfig:Location"] = "2",
+            ["LogConfig:RabbitMQConfig:HostName"] = "127.0.0.1",
+            ["LogConfig:RabbitMQConfig:Port"] = "5672",
+            ["LogConfig:RabbitMQConfig:UserName"] = "guest",
+            ["LogConfig:RabbitMQConfig:Password"] = "guest",
+            ["LogConfig:RabbitMQConfig:QueueName"] = exchange,
+        }, "published to RabbitMQ");
+
+        var message = await channel.BasicGetAsync(queue, autoAck: true);
+        for (var i = 0; message == null && i < 50; i++)
+        {
+            await Task.Delay(100);
+            message = await channel.BasicGetAsync(queue, autoAck: true);
+        }
+        Assert.NotNull(message);
+        var logged = JsonDocument.Parse(message.Body).RootElement;
+        Assert.Equal("published to RabbitMQ", logged.GetProperty("MessageTemplate").GetString());
+        Assert.Equal("Testing", logged.GetProperty("Properties").GetProperty("Environment").GetString());
+    }
+
+    [Theory]
+    [InlineData("2", "LogConfig:RabbitMQConfig:UserName", "", "UserName")]
+    [InlineData("1", "LogConfig:SeqConfiguration:ServerUrl", "", "SeqConfiguration.ServerUrl")]
+    [InlineData("4", "LogConfig:ElasticConfiguration:DefaultIndex", "logs", "elasticUri")]
+    public void MissingRequiredSetting_StopsTheStartWithArgumentExceptionNamingIt(string location, string key, string value, string name)
+    {
+        var settings = new Dictionary<string, string>
+        {
+            ["LogConfig:Location"] = location,
+            ["LogConfig:RabbitMQConfig:HostName"] = "127.0.0.1",
+            ["LogConfig:RabbitMQConfig:Password"] = "guest",
+            ["LogConfig:RabbitMQConfig:QueueName"] = "logs",
+            [key] = value,
+        };
+
+        var error = Assert.ThrowsAny<ArgumentException>(() => LogThroughConfigure(settings, "never logged"));
+
+        Assert.Equal(name, error.ParamName);
     }
 }
