@@ -16,10 +16,9 @@ public class LogConfig
     public LogEventLevel LogEventLevel { get; set; } = LogEventLevel.Information;
     public string LogFilePath { get; set; } = "/logs";
     /// <summary>
-    /// Taken from the assembly running this line, so the default names this library rather than the
-    /// host; AddOpenTelemetryLogging falls back to the host name only when this is null.
+    /// No default, so that each method falls back to the host's application name when this is null.
     /// </summary>
-    public string ServiceName { get; set; } = Assembly.GetExecutingAssembly().GetName().Name;
+    public string ServiceName { get; set; }
     public bool EnableConsoleLogging { get; set; } = true;
     public List<OtlpExporter> OtlpExporters { get; set; } = new();
 

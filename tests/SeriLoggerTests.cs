@@ -23,15 +23,15 @@ public class SeriLoggerTests
     }
 
     [Fact]
-    public void FileLocation_WritesTheEventUnderLogFilePath_WithApplicationAndEnvironment()
+    public void FileLocation_WritesTheEventUnderLogFilePath_WithoutServiceNameNamedAfterTheHost()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
 
-        LogThroughConfigure(new() { ["LogConfig:Location"] = "0", ["LogConfig:LogFilePath"] = folder, ["LogConfig:ServiceName"] = "FileApp" }, "written to a file");
+        LogThroughConfigure(new() { ["LogConfig:Location"] = "0", ["LogConfig:LogFilePath"] = folder }, "written to a file");
 
         Assert.Contains("[INF] written to a file", File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "log*.txt"))));
         var logged = Capture.Events.Last();
-        Assert.Equal("\"FileApp\"", logged.Properties["Application"].ToString());
+        Assert.Equal($"\"{Hosts.AppName}\"", logged.Properties["Application"].ToString());
         Assert.Equal("\"Testing\"", logged.Properties["Environment"].ToString());
     }
 
