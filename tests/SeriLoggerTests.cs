@@ -35,6 +35,42 @@ public class SeriLoggerTests
         Assert.Equal("\"Testing\"", logged.Properties["Environment"].ToString());
     }
 
+    [Theory]
+    [InlineData("1", "Seq events")]
+    [InlineData("4", "Elasticsearch bulk into applogs-testhost-testing-{month}")]
+    public void RemoteLocation_SendsTheEventToItsServer(string location, string arrives)
+    {
+        var message = "sent to location " + location;
+
+        LogThroughConfigure(new() { ["LogConfig:Location"] = location, ["LogConfig:ElasticConfiguration:Uri"] = StandIn.Url(StandIn.ElasticPort) }, message);
+
+        var request = StandIn.WaitFor(arrives.Replace("{month}", $"{DateTime.UtcNow:yyyy-MM}"), message);
+        Assert.Contains("\"Application\":\"TestHost\"", request.Content);
+    }
+
+    [Fact]
+    public void ConfigureLog_FromTheServiceProvider_SendsTheEventToSeq()
+    {
+        var builder = Hosts.Application(new() { ["LogConfig:Location"] = "1" });
+        builder.Services.AddSerilog(SeriLogger.ConfigureLog);
+
+        using (var host = builder.Build())
+            host.Services.GetRequiredService<ILogger<SeriLoggerTests>>().LogInformation("configured from the service provider");
+
+        StandIn.WaitFor("Seq events", "configured from the service provider");
+    }
+
+    [Fact]
+    public void AddCalravexLogging_ReturnsALoggerThatSendsToSeq()
+    {
+        var builder = Hosts.Application(new() { ["LogConfig:Location"] = "1" });
+
+        using (var logger = builder.AddCalravexLogging(builder.Configuration))
+            logger.Information("sent by the standalone logger");
+
+        StandIn.WaitFor("Seq events", "sent by the standalone logger");
+    }
+
     [Fact]
     public async Task RabbitMQLocation_PublishesTheJsonEventToTheExchangeNamedByQueueName()
     {
