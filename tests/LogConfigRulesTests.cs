@@ -1,4 +1,6 @@
+using Logging.Library.Enums;
 using Logging.Library.Extensions;
+using Microsoft.Extensions.Configuration;
 
 public class LogConfigRulesTests
 {
@@ -38,5 +40,14 @@ public class LogConfigRulesTests
         config.AddSeqOtlpExporterIfConfigured("traces");
 
         Assert.Equal(added, string.Join(", ", config.OtlpExporters.Select(e => $"{e.Protocol} {e.Endpoint} {e.Headers}")));
+    }
+
+    [Fact]
+    public void Location_BindsFromItsNumberWithoutChangingTheSharedDefaults()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection([new("LogConfig:Location", "2")]).Build();
+
+        Assert.Equal(2, configuration.GetSection("LogConfig").Get<LogConfig>().Location.Value);
+        Assert.Equal((0, 1, 1), (LogStorageLocation.File.Value, LogStorageLocation.Seq.Value, new LogConfig().Location.Value));
     }
 }
