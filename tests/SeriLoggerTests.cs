@@ -8,18 +8,19 @@ using System.Text.Json;
 
 public class SeriLoggerTests
 {
-    static readonly CaptureSink Capture = new();
-
-    static void LogThroughConfigure(Dictionary<string, string> settings, string message)
+    /// <summary>Logs through a host set up by SeriLogger.Configure; returns the events its logger saw.</summary>
+    static List<Serilog.Events.LogEvent> LogThroughConfigure(Dictionary<string, string> settings, string message)
     {
+        var capture = new CaptureSink();
         using var host = Hosts.Generic(settings)
             .UseSerilog((context, configuration) =>
             {
                 SeriLogger.Configure(context, configuration);
-                configuration.WriteTo.Sink(Capture);
+                configuration.WriteTo.Sink(capture);
             })
             .Build();
         host.Services.GetRequiredService<ILogger<SeriLoggerTests>>().LogInformation(message);
+        return capture.Events;
     }
 
     [Fact]
@@ -27,10 +28,10 @@ public class SeriLoggerTests
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
 
-        LogThroughConfigure(new() { ["LogConfig:Location"] = "0", ["LogConfig:LogFilePath"] = folder }, "written to a file");
+        var events = LogThroughConfigure(new() { ["LogConfig:Location"] = "0", ["LogConfig:LogFilePath"] = folder }, "written to a file");
 
         Assert.Contains("[INF] written to a file", File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "log*.txt"))));
-        var logged = Capture.Events.Last();
+        var logged = events.Last();
         Assert.Equal($"\"{Hosts.AppName}\"", logged.Properties["Application"].ToString());
         Assert.Equal("\"Testing\"", logged.Properties["Environment"].ToString());
     }
