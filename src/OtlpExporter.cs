@@ -7,7 +7,7 @@ public class OtlpExporter
     /// away from logs and metrics.
     /// </summary>
     public string Endpoint { get; set; } = "http://seqlog.obmeno.com/ingest/otlp/v1/traces";
-    public OtlpExportProtocol Protocol { get; set; }
+    public OtlpExportProtocol Protocol { get; set; } = OtlpExportProtocol.HttpProtobuf;
     public string ApiKey { get; set; }
     public string Headers { get; set; } = "";
 }

@@ -1,4 +1,5 @@
 using Logging.Library.Extensions;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -87,5 +88,16 @@ public class OpenTelemetryTests
 
         StandIn.WaitFor("OTLP traces /v1/traces", "/opentelemetry-traced");
         StandIn.WaitFor("Zipkin spans", "/opentelemetry-traced");
+    }
+
+    [Fact]
+    public async Task OpenTelemetryTracing_WithAnExporterBoundWithoutAProtocol_SendsSpansOverHttpProtobuf()
+    {
+        var builder = Hosts.Application(new() { ["LogConfig:OtlpExporters:0:Endpoint"] = StandIn.Url(StandIn.SeqPort) + "/ingest/otlp/v1/traces" });
+        builder.Services.AddOpenTelemetryTracing(builder, builder.Configuration, builder.Configuration.GetSection("LogConfig").Get<LogConfig>());
+
+        await SendTracedRequest(builder, "/bound-without-protocol");
+
+        StandIn.WaitFor("OTLP traces /ingest/otlp/v1/traces", "/bound-without-protocol");
     }
 }
