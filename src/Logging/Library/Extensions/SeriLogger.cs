@@ -416,16 +416,16 @@ public static class SeriLogger
         IConfiguration configuration, LogConfig logConfig)
     {
         var applicationName = logConfig.ServiceName ?? context.Environment.ApplicationName;
-        var otelBuilders = services.AddOpenTelemetry();
+        var otelBuilder = services.AddOpenTelemetry();
         // Resource, tracing and metrics are set up only when at least one OTLP exporter is
         // configured. With a null or empty list, the builder is returned bare.
         if (logConfig.OtlpExporters?.Count > 0)
         {
             // The service name becomes the resource for both traces and metrics, and the same name
             // is the meter registered for metrics below.
-            otelBuilders.ConfigureResource(resource => resource.AddService(applicationName));
+            otelBuilder.ConfigureResource(resource => resource.AddService(applicationName));
 
-            otelBuilders.WithTracing(tracing =>
+            otelBuilder.WithTracing(tracing =>
             {
                 tracing.SetErrorStatusOnException()
                 .AddAspNetCoreInstrumentation()
@@ -444,25 +444,25 @@ public static class SeriLogger
 
                 // Every configured exporter receives traces. Unlike the metrics and log pipelines,
                 // nothing is filtered by the Seq ingest path here.
-                foreach (var expoter in logConfig.OtlpExporters)
+                foreach (var exporter in logConfig.OtlpExporters)
                 {
                     tracing.AddOtlpExporter(options =>
                     {
-                        options.Endpoint = new Uri(expoter.Endpoint);
-                        options.Protocol = expoter.Protocol;
-                        if (!string.IsNullOrEmpty(expoter?.Headers))
+                        options.Endpoint = new Uri(exporter.Endpoint);
+                        options.Protocol = exporter.Protocol;
+                        if (!string.IsNullOrEmpty(exporter?.Headers))
                         {
-                            options.Headers = expoter?.Headers;
+                            options.Headers = exporter?.Headers;
                         }
                         if (options.Protocol == OtlpExportProtocol.Grpc)
                         {
-                            options.Endpoint = new Uri(expoter.Endpoint);
+                            options.Endpoint = new Uri(exporter.Endpoint);
                         }
                     });
                 }
             });
 
-            otelBuilders.WithMetrics(metrics =>
+            otelBuilder.WithMetrics(metrics =>
             {
                 metrics.AddMeter(applicationName)
                       .AddAspNetCoreInstrumentation()
@@ -473,7 +473,7 @@ public static class SeriLogger
                 // exporter is added for metrics at all. With a Seq URL, the trace and log ingest
                 // endpoints are always removed, and the metrics ingest endpoint is kept only when
                 // HasMetrics is true.
-                var oltps = !string.IsNullOrEmpty(logConfig.SeqConfiguration?.ServerUrl) ?
+                var exporters = !string.IsNullOrEmpty(logConfig.SeqConfiguration?.ServerUrl) ?
                     logConfig.SeqConfiguration.HasMetrics ?
                         logConfig.OtlpExporters.Where(x => !x.Endpoint.EndsWith("/ingest/otlp/v1/traces", StringComparison.OrdinalIgnoreCase) &&
                                                     !x.Endpoint.EndsWith("/ingest/otlp/v1/logs", StringComparison.OrdinalIgnoreCase)).ToList() :
@@ -481,7 +481,7 @@ public static class SeriLogger
                                                     !x.Endpoint.EndsWith("/ingest/otlp/v1/logs", StringComparison.OrdinalIgnoreCase) &&
                                                     !x.Endpoint.EndsWith("/ingest/otlp/v1/metrics", StringComparison.OrdinalIgnoreCase)).ToList() :
                     new List<OtlpExporter>();
-                foreach (var exporter in oltps)
+                foreach (var exporter in exporters)
                 {
                     // Exporters...
                     metrics.AddOtlpExporter(options =>
@@ -497,7 +497,7 @@ public static class SeriLogger
                 }
             });
         }
-        return otelBuilders;
+        return otelBuilder;
     }
 
     public static OpenTelemetryBuilder AddTracing(this IServiceCollection services, IHostApplicationBuilder context,
@@ -505,7 +505,7 @@ public static class SeriLogger
     {
         var logConfig = configuration.GetSection("LogConfig").Get<LogConfig>() ?? new LogConfig();
         var applicationName = logConfig?.ServiceName ?? context.Environment.ApplicationName;
-        var otelBuilders = services.AddOpenTelemetry();
+        var otelBuilder = services.AddOpenTelemetry();
 
         LogStorageLocation storageLocation = logConfig?.Location ?? LogStorageLocation.File;
         // Here OpenTelemetry is set up only when the storage location value is 1, the Seq case in
@@ -513,30 +513,30 @@ public static class SeriLogger
         // tracing or metrics configured.
         if (logConfig != null && storageLocation.Value == 1)
         {
-            otelBuilders.ConfigureResource(resource => resource.AddService(applicationName));
+            otelBuilder.ConfigureResource(resource => resource.AddService(applicationName));
 
             // Metrics are registered only when HasMetrics is true. A missing SeqConfiguration
             // counts as false.
             if (logConfig.SeqConfiguration?.HasMetrics ?? false)
             {
                 // For Metrics
-                otelBuilders.WithMetrics(metrics =>
+                otelBuilder.WithMetrics(metrics =>
                 {
                     metrics.AddAspNetCoreInstrumentation()
                             .AddHttpClientInstrumentation();
 
                     if (logConfig?.SeqConfiguration != null)
                     {
-                        foreach (var expoter2 in logConfig.OtlpExporters)
+                        foreach (var exporter in logConfig.OtlpExporters)
                         {
                             // Exporters...
                             metrics.AddOtlpExporter(options =>
                             {
-                                options.Endpoint = new Uri(expoter2.Endpoint);
-                                options.Protocol = expoter2.Protocol;
-                                if (!string.IsNullOrEmpty(expoter2?.Headers))
+                                options.Endpoint = new Uri(exporter.Endpoint);
+                                options.Protocol = exporter.Protocol;
+                                if (!string.IsNullOrEmpty(exporter?.Headers))
                                 {
-                                    options.Headers = expoter2?.Headers;
+                                    options.Headers = exporter?.Headers;
                                 }
 
                             });
@@ -545,7 +545,7 @@ public static class SeriLogger
                 });
             }
 
-            otelBuilders.WithTracing(tracing =>
+            otelBuilder.WithTracing(tracing =>
             {
                 tracing.SetErrorStatusOnException()
                 .AddAspNetCoreInstrumentation()
@@ -565,15 +565,15 @@ public static class SeriLogger
 
                 if (logConfig?.SeqConfiguration != null)
                 {
-                    foreach (var expoter in logConfig.OtlpExporters)
+                    foreach (var exporter in logConfig.OtlpExporters)
                     {
                         tracing.AddOtlpExporter(options =>
                         {
-                            options.Endpoint = new Uri(expoter.Endpoint);
-                            options.Protocol = expoter.Protocol;
-                            if (!string.IsNullOrEmpty(expoter?.Headers))
+                            options.Endpoint = new Uri(exporter.Endpoint);
+                            options.Protocol = exporter.Protocol;
+                            if (!string.IsNullOrEmpty(exporter?.Headers))
                             {
-                                options.Headers = expoter?.Headers;
+                                options.Headers = exporter?.Headers;
                             }
                         });
                     }
@@ -581,6 +581,6 @@ public static class SeriLogger
                                   
             });
         }
-        return otelBuilders;
+        return otelBuilder;
     }
 }
