@@ -1,6 +1,5 @@
 using Logging.Library.Enums;
 using Serilog.Events;
-using System.Reflection;
 public class LogConfig
 {
     public LogConfig()

@@ -13,7 +13,7 @@ namespace Logging.Library.Extensions
             {
                 var exporter = new OtlpExporter
                 {
-                    Endpoint = seq.ServerUrl.TrimEnd('/') + $"{"/ingest/otlp/v1/" + endpoint}",
+                    Endpoint = seq.ServerUrl.TrimEnd('/') + "/ingest/otlp/v1/" + endpoint,
                     Protocol = OtlpExportProtocol.HttpProtobuf,
                 };
 
