@@ -511,7 +511,7 @@ public static class SeriLogger
         // Here OpenTelemetry is set up only when the storage location value is 1, the Seq case in
         // the logger switches. For any other location, the returned builder has no resource,
         // tracing or metrics configured.
-        if (logConfig != null && storageLocation.Value == 1)
+        if (logConfig != null && storageLocation.Value == LogStorageLocation.Seq.Value)
         {
             otelBuilder.ConfigureResource(resource => resource.AddService(applicationName));
 
